@@ -50,7 +50,7 @@ namespace RalneRex.TestComplete15.Hook
             Dispatcher dispatcher, 
             DispatcherPriority priority,
             Delegate delegat,
-            object[] parameters)
+            params object[] parameters)
         {
             DispatcherOperationStatus status = DispatcherOperationStatus.Pending;
             for (int i = 0; i < _attemptCount; i++)
