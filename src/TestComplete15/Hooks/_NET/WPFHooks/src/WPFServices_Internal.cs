@@ -938,11 +938,9 @@ namespace RalneRex.TestComplete15.Hook
 					afterObj = true;
 				else if (name.Equals(this.GetTCNodeName(child)))
 				{
+					uniqueName = false;
 					if (afterObj)
-					{
-						uniqueName = false;
 						break;
-					}
 					result++;
 				}
 			}
