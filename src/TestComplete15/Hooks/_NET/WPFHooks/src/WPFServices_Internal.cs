@@ -3038,11 +3038,11 @@ namespace RalneRex.TestComplete15.Hook
 		private delegate void VisualTreeHelper_HitTest_Delegate(System.Windows.Media.Visual rootVisual, System.Windows.Media.HitTestFilterCallback filterCallback, System.Windows.Media.HitTestResultCallback resultCallback, System.Windows.Media.HitTestParameters hitTestParameters);
 		private delegate System.Windows.DependencyObject LogicalTreeHelper_GetParent_Delegate(System.Windows.DependencyObject obj);
 		private delegate System.Collections.IEnumerator LogicalTreeHelper_GetChildren_Delegate(System.Windows.DependencyObject obj);
-		private delegate System.Windows.Media.GeneralTransform Visual_TransformToDescendant_Delegate( System.Windows.Media.Visual visual, System.Windows.Media.Visual descendant);
+		private delegate System.Windows.Media.GeneralTransform Visual_TransformToDescendant_Delegate(System.Windows.Media.Visual descendant);
 		private delegate System.Windows.Vector VisualTreeHelper_GetOffset_Delegate(System.Windows.Media.Visual visual);
 		private delegate System.Windows.DependencyObject VisualTreeHelper_GetParent_Delegate(System.Windows.DependencyObject obj);
 		private delegate System.Windows.PresentationSource PresentationSource_FromVisual_Delegate(System.Windows.Media.Visual obj);
-		private delegate System.Windows.IInputElement IContentHost_InputHitTest_Delegate(System.Windows.IContentHost contentHost, System.Windows.Point point);
+		private delegate System.Windows.IInputElement IContentHost_InputHitTest_Delegate(System.Windows.Point point);
 		private delegate System.Collections.ObjectModel.ReadOnlyCollection<System.Windows.Rect> IContenHost_GetRectangles_Delegate(System.Windows.ContentElement child);
 		private delegate bool IEnumerator_MoveNext_Delegate();
 		private delegate object IEnumerator_getCurrent_Delegate();
