@@ -80,7 +80,7 @@ namespace RalneRex.TestComplete15.Hook
             DependencyObject dep = (System.Windows.DependencyObject)dependencyObject;
             if (dep.CheckAccess())
             {
-                return _services.GetChildren((System.Windows.DependencyObject)dependencyObject, false);
+                return _services.GetChildren(dep, false);
             }
             else
             {
@@ -198,7 +198,7 @@ namespace RalneRex.TestComplete15.Hook
             Visual v = (Visual)visual;
             if (v.CheckAccess())
             {
-                return _services.IsVisualRoot((Visual)(visual));
+                return _services.IsVisualRoot(v);
             }
             else
             {
@@ -499,11 +499,9 @@ namespace RalneRex.TestComplete15.Hook
 
         public void GetChildrenNaming(DependencyObject obj, bool useNames, out DependencyObject[] children, out string[] names, out int[] indexesAmongNames, out bool[] uniqueNames, out string[] captions, out int[] indexes, out IntPtr hParentWindow)
         {
-            DependencyObject[] ch;
             if (obj.CheckAccess())
             {
-                _services.GetChildrenNaming(obj, useNames, out ch, out names, out indexesAmongNames, out uniqueNames, out captions, out indexes, out hParentWindow);
-                children = ch;
+                _services.GetChildrenNaming(obj, useNames, out children, out names, out indexesAmongNames, out uniqueNames, out captions, out indexes, out hParentWindow);
             }
             else
             {

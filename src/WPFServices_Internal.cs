@@ -161,7 +161,7 @@ namespace RalneRex.TestComplete15.Hook
 				this._areXmlTypesLoaded = true;
 			this._pbTypes.Check();
 			if (this._pbTypes.AreLoaded)
-				AddCompositeControl("Sybase.PowerBuilder.WPF.Controls.RichTextEdit"); // Special criterion to correct hooking of richtextbox
+				AddCompositeControl(PBTypes.RichTextBoxTypeName); // Special criterion to correct hooking of richtextbox
 			List<IWPFServicesExtender> activeExtenders = new List<IWPFServicesExtender>();
 			foreach (IWPFServicesExtender extender in _extenders)
 			{
@@ -232,7 +232,7 @@ namespace RalneRex.TestComplete15.Hook
 					IntPtr elHandle = GetHandle(el);
 					if (!elHandle.Equals(IntPtr.Zero))
 					{
-						for (IntPtr  curr = intptrHandle; !curr.Equals(((HwndSource)rootWnd).Handle) && !curr.Equals(IntPtr.Zero); curr = GetParent(curr))
+						for (IntPtr  curr = intptrHandle; !curr.Equals(rootWnd.Handle) && !curr.Equals(IntPtr.Zero); curr = GetParent(curr))
 						{
 							if (curr.Equals(elHandle))
 							{
@@ -2286,13 +2286,12 @@ namespace RalneRex.TestComplete15.Hook
 
 		protected GeneralTransform Visual_TransformToDescendant(Visual visual, Visual descendant)
 		{
-			DispatcherObject visualObject = visual as DispatcherObject;
-			if (visualObject.CheckAccess())
+			if (visual.CheckAccess())
 				return visual.TransformToDescendant(descendant);
 			else
 			{
 				Delegate methodCallDelegate = Delegate.CreateDelegate(typeof(Visual_TransformToDescendant_Delegate), visual, "TransformToDescendant");
-				return (GeneralTransform)WPFInvoker.SyncInvoke(visualObject.Dispatcher, WPFServices_Internal._dispatcherPriority, methodCallDelegate, descendant);
+				return (GeneralTransform)WPFInvoker.SyncInvoke(visual.Dispatcher, WPFServices_Internal._dispatcherPriority, methodCallDelegate, descendant);
 			}
 		} // protected GeneralTransform Visual_TransformToDescendant(Visual visual, Visual descendant)
 
@@ -3070,9 +3069,9 @@ namespace RalneRex.TestComplete15.Hook
 		{
 			new TCTreeCorrectionNegativeRule(typeof(RepeatButton), typeof(Track)),
 			new TCTreeCorrectionNegativeRule(typeof(Thumb), typeof(Track)),
-			new TCTreeCorrectionNegativeRule("MS.Internal.Documents.FlowDocumentView", (Type)null),
-			new TCTreeCorrectionNegativeRule("System.Windows.Controls.TextBoxView", (Type)null),
-			new TCTreeCorrectionNegativeRule("MS.Internal.Annotations.Component.AnnotationAdorner", (Type)null),
+			new TCTreeCorrectionNegativeRule("MS.Internal.Documents.FlowDocumentView", null),
+			new TCTreeCorrectionNegativeRule("System.Windows.Controls.TextBoxView", null),
+			new TCTreeCorrectionNegativeRule("MS.Internal.Annotations.Component.AnnotationAdorner", null),
 			new TCTreeCorrectionNegativeRule(typeof(TextBlock), typeof(AccessText))
 		}; // private static TCTreeCorrectionNegativeRule[] _TCTreeCorrectionNegativeRules
 	} // internal class WPFServices_Internal
