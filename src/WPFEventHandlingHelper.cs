@@ -18,7 +18,7 @@ namespace RalneRex.TestComplete15.Hook
     {
         private ItcWPFEventHandler _TCRoutedEventHandler;
         private Delegate _routedEventsHandler;
-        private delegate void DoUnsubsrcirbeFromRoutedEventsDelegate(Dispatcher dispatcher, List<UIElement> uiElements);
+        private delegate void DoUnsubscribeFromRoutedEventsDelegate(Dispatcher dispatcher, List<UIElement> uiElements);
         private delegate void RemoveHandlerDelegate(RoutedEvent routedEvent, Delegate handler);
         private List<DirectEventListener> _directEventListeners = new List<DirectEventListener>();
 
@@ -141,7 +141,7 @@ namespace RalneRex.TestComplete15.Hook
             }
         }
 
-        private void DoUnsubsrcirbeFromRoutedEvents(Dispatcher dispatcher, List<UIElement> uiElements)
+        private void DoUnsubscribeFromRoutedEvents(Dispatcher dispatcher, List<UIElement> uiElements)
         {
             foreach (UIElement element in uiElements) {
                 foreach (RoutedEvent routedEvent in _routedEvents.Keys) {
@@ -169,16 +169,16 @@ namespace RalneRex.TestComplete15.Hook
             // and unsubscribe from the events in their own threads.
             // Invocation is needed in case a target element was not yet destroyed
             Delegate unsubscribeFromRoutedEvents = Delegate.CreateDelegate(
-                typeof(DoUnsubsrcirbeFromRoutedEventsDelegate), 
+                typeof(DoUnsubscribeFromRoutedEventsDelegate), 
                 this, 
-                "DoUnsubsrcirbeFromRoutedEvents"
+                "DoUnsubscribeFromRoutedEvents"
                 );
             foreach (KeyValuePair<Dispatcher, List<UIElement>> elements in elementsByDispatchers)
             {
                 if (elements.Key.HasShutdownStarted)
                     continue;
                 if (elements.Key.CheckAccess())
-                    DoUnsubsrcirbeFromRoutedEvents(elements.Key, elements.Value);
+                    DoUnsubscribeFromRoutedEvents(elements.Key, elements.Value);
                 else
                     elements.Key.BeginInvoke(unsubscribeFromRoutedEvents, new object[] { elements.Key, elements.Value });
             }

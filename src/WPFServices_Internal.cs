@@ -137,7 +137,7 @@ namespace RalneRex.TestComplete15.Hook
 
 		// Present templates?
 		private Dictionary<Type, bool> _negativeRulesTypesMap = new Dictionary<Type, bool>(512);
-		private Dictionary<Type, bool> _posititveRulesTypesMap = new Dictionary<Type, bool>(512);
+		private Dictionary<Type, bool> _positiveRulesTypesMap = new Dictionary<Type, bool>(512);
 
 		private TemplateShowingCriterion[] _compositeControls;
 		private TemplateShowingCriterion[] _compositeItemsControls;
@@ -334,9 +334,9 @@ namespace RalneRex.TestComplete15.Hook
             object view = webView.GetValue(el, new object[]{});
             if (view != null)
             {
-               PropertyInfo url = FindPropertyInfo(view.GetType(), "Handle");
-               if (url != null)
-                  return (IntPtr)url.GetValue(view, new object[]{});
+               PropertyInfo handle = FindPropertyInfo(view.GetType(), "Handle");
+               if (handle != null)
+                  return (IntPtr)handle.GetValue(view, new object[]{});
             }
          }
          return IntPtr.Zero;
@@ -2314,7 +2314,7 @@ namespace RalneRex.TestComplete15.Hook
 				return contentHost.GetRectangles(child);
 			else
 			{
-				Delegate methodCallDelegate = Delegate.CreateDelegate(typeof(IContenHost_GetRectangles_Delegate), contentHost, typeof(IContentHost).GetMethod("GetRectangles"));
+				Delegate methodCallDelegate = Delegate.CreateDelegate(typeof(IContentHost_GetRectangles_Delegate), contentHost, typeof(IContentHost).GetMethod("GetRectangles"));
 				return (IList<Rect>)WPFInvoker.SyncInvoke(contentHostObject.Dispatcher, WPFServices_Internal._dispatcherPriority, methodCallDelegate, child);
 			}
 		} // protected IList<Rect> IContentHost_GetRectangles(IContentHost contentHost, ContentElement child)
@@ -2509,7 +2509,7 @@ namespace RalneRex.TestComplete15.Hook
 			Type controlType = fe.GetType();
 			Type controlTemplatedParent = templatedParent.GetType();
 			bool allObjectPresented;
-			bool find = this._posititveRulesTypesMap.TryGetValue(controlType, out allObjectPresented);
+			bool find = this._positiveRulesTypesMap.TryGetValue(controlType, out allObjectPresented);
 			if (find && !allObjectPresented)
 				return;
 			Type highestLevelTemplatedParentType = null;
@@ -2563,7 +2563,7 @@ namespace RalneRex.TestComplete15.Hook
 				}
 			}
 			if (!find)
-				this._posititveRulesTypesMap[controlType] = allObjectPresented;
+				this._positiveRulesTypesMap[controlType] = allObjectPresented;
 		} // private void ApplyPositiveRulesToTemplatedParent(FrameworkElement fe, DependencyObject templatedParent, out DependencyObject correctedTemplatedParent)
 		
 		/// <summary>
@@ -2574,22 +2574,22 @@ namespace RalneRex.TestComplete15.Hook
 		/// <param name="correctedTemplatedParent"></param>
 		private void ApplyUserRulesToTemplatedParent(FrameworkElement fe, DependencyObject templatedParent, out DependencyObject correctedTemplatedParent)
 		{
-			bool appropiaredToCriterion = false;
+			bool appropriateToCriterion = false;
 			// Check the object
 			if (_compositeControls != null)
 			{
-				appropiaredToCriterion = this.IsAppropriateToCriteria(templatedParent, _compositeControls);
+				appropriateToCriterion = this.IsAppropriateToCriteria(templatedParent, _compositeControls);
 			}
 			// Check its parent if it exists
-			if (!appropiaredToCriterion && _compositeItemsControls != null)
+			if (!appropriateToCriterion && _compositeItemsControls != null)
 			{
 				ItemsControl parent = ItemsControl.ItemsControlFromItemContainer(templatedParent);
 				if (parent != null)
 				{
-					appropiaredToCriterion = this.IsAppropriateToCriteria(parent, _compositeItemsControls);
+					appropriateToCriterion = this.IsAppropriateToCriteria(parent, _compositeItemsControls);
 				}
 			}
-			if (appropiaredToCriterion)
+			if (appropriateToCriterion)
 			{
 				if (templatedParent is FrameworkElement)
 					correctedTemplatedParent = GetRawTemplatedParent((FrameworkElement)templatedParent);
@@ -3042,7 +3042,7 @@ namespace RalneRex.TestComplete15.Hook
 		private delegate System.Windows.DependencyObject VisualTreeHelper_GetParent_Delegate(System.Windows.DependencyObject obj);
 		private delegate System.Windows.PresentationSource PresentationSource_FromVisual_Delegate(System.Windows.Media.Visual obj);
 		private delegate System.Windows.IInputElement IContentHost_InputHitTest_Delegate(System.Windows.Point point);
-		private delegate System.Collections.ObjectModel.ReadOnlyCollection<System.Windows.Rect> IContenHost_GetRectangles_Delegate(System.Windows.ContentElement child);
+		private delegate System.Collections.ObjectModel.ReadOnlyCollection<System.Windows.Rect> IContentHost_GetRectangles_Delegate(System.Windows.ContentElement child);
 		private delegate bool IEnumerator_MoveNext_Delegate();
 		private delegate object IEnumerator_getCurrent_Delegate();
 
