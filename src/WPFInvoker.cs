@@ -57,27 +57,29 @@ namespace RalneRex.TestComplete15.Hook
             {
                 AuxiliaryStruct auxStruct = new AuxiliaryStruct();
                 auxStruct._delegate = delegat;
-                auxStruct._event = new ManualResetEvent(false);
-                auxStruct._parameters = parameters;
-                DispatcherOperation operation = dispatcher.BeginInvoke(priority, _invokeDelegate, auxStruct);
-                status = operation.Wait(_waitInterval);
-                switch (status)
+                using (auxStruct._event = new ManualResetEvent(false))
                 {
-                    // The operation wass finished correctly
-                    case DispatcherOperationStatus.Completed:
-                        return auxStruct._result;
-                    // The operation was aborted or timeout is expired for next step
-                    case DispatcherOperationStatus.Pending:
-                        if (!operation.Abort())
-                        {
+                    auxStruct._parameters = parameters;
+                    DispatcherOperation operation = dispatcher.BeginInvoke(priority, _invokeDelegate, auxStruct);
+                    status = operation.Wait(_waitInterval);
+                    switch (status)
+                    {
+                        // The operation wass finished correctly
+                        case DispatcherOperationStatus.Completed:
+                            return auxStruct._result;
+                        // The operation was aborted or timeout is expired for next step
+                        case DispatcherOperationStatus.Pending:
+                            if (!operation.Abort())
+                            {
+                                auxStruct._event.WaitOne();
+                                return auxStruct._result;
+                            }
+                            break;
+                        // The operation started, but it is not finished. Wait for it.
+                        case DispatcherOperationStatus.Executing:
                             auxStruct._event.WaitOne();
                             return auxStruct._result;
-                        }
-                        break;
-                    // The operation started, but it is not finished. Wait for it.
-                    case DispatcherOperationStatus.Executing:
-                        auxStruct._event.WaitOne();
-                        return auxStruct._result;
+                    }
                 }
             }
             throw new EMethodCallFailed(status);
@@ -85,8 +87,14 @@ namespace RalneRex.TestComplete15.Hook
 
         private static void InvokeDelegate(AuxiliaryStruct auxStruct)
         {
-            auxStruct._result = auxStruct._delegate.DynamicInvoke(auxStruct._parameters);
-            auxStruct._event.Set();
+            try
+            {
+                auxStruct._result = auxStruct._delegate.DynamicInvoke(auxStruct._parameters);
+            }
+            finally
+            {
+                auxStruct._event.Set();
+            }
         }
 
         private delegate void InvokeDelegate_Delegate(AuxiliaryStruct auxStruct);
